@@ -138,7 +138,7 @@ namespace ZensaRo
 
     public class DlgField : RegistrationField
     {
-        public ValueType mRect;	// RECT - aka bounding rectangle for control
+        [XmlIgnore] public ValueType mRect;	// RECT - aka bounding rectangle for control
         public uint mDlgCode; // WM_SENDCOMMAND
         public ArrayList mSelectedItems;
     }

@@ -1,0 +1,155 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Xml.Serialization;
+
+namespace ZensaRo;
+
+public unsafe partial class PridaZaImpl
+{
+    // the registrations as kept in storage
+    private static readonly XmlSerializer sSerializer = new(typeof(RegistrationFolder),
+        new[] { typeof(WebRegistration), typeof(DlgRegistration), typeof(WebField), typeof(DlgField), typeof(WebOptionElement) });
+
+    public PridaZaImpl()
+    {
+        mpCore = new(NativeModule.CreateFace<ValmeTo.Core>(null));
+        mpRegWizard = new(NativeModule.CreateFace<ValmeTo.RegWizard>(null));
+        mpRemoteStorage = new(NativeModule.CreateFace<ValmeTo.RemoteStorage>(null));
+        SetPassport(IntPtr.Zero);
+    }
+
+    public void SetPassport(IntPtr npPassport)
+    {
+        mUseLocalStorage = npPassport == IntPtr.Zero;
+        mpRemoteStorage.op_MemberSelection()->Folder = Marshal.PtrToStringUni(npPassport);
+        CancelChanges();
+    }
+
+    private string StoragePath() => Path.Combine(mUseLocalStorage
+        ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZensaRo")
+        : mpRemoteStorage.op_MemberSelection()->Folder, "Registrations.xml");
+
+    public void WriteChanges()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(StoragePath()));
+        using var stream = File.Create(StoragePath());
+        sSerializer.Serialize(stream, GetRootFolder());
+    }
+
+    public void CancelChanges()
+    {
+        if (!File.Exists(StoragePath()))
+            mpCore.op_MemberSelection()->Root = NewFolder("");
+        else
+            using (var stream = File.OpenRead(StoragePath()))
+                mpCore.op_MemberSelection()->Root = (RegistrationFolder)sSerializer.Deserialize(stream);
+    }
+
+    private static RegistrationFolder NewFolder(string pName) =>
+        new() { mName = pName, mGuid = Guid.NewGuid().ToString(), mSubfolders = new(), mRegistrations = new() };
+
+    private static IEnumerable<RegistrationFolder> Tree(RegistrationFolder pFolder) =>
+        new[] { pFolder }.Concat(pFolder.mSubfolders.Cast<RegistrationFolder>().SelectMany(Tree));
+
+    private IEnumerable<Registration> Registrations() => Tree(GetRootFolder()).SelectMany(f => f.mRegistrations.Cast<Registration>());
+
+    // acts on a list of the folder; false, changing nothing, for an unknown folder or an index out of range
+    private bool Change(string pFolderId, bool bSubfolders, Action<ArrayList> pAction, params uint[] pIndices)
+    {
+        var folder = GetFolder(pFolderId);
+        var list = bSubfolders ? folder?.mSubfolders : folder?.mRegistrations;
+        if (list == null || pIndices.Any(i => i >= list.Count))
+            return false;
+        pAction(list);
+        return true;
+    }
+
+    private static void Move(ArrayList pList, uint iOldIndex, uint iNewIndex)
+    {
+        var item = pList[(int)iOldIndex];
+        pList.RemoveAt((int)iOldIndex);
+        pList.Insert((int)iNewIndex, item);
+    }
+
+    public RegistrationFolder GetRootFolder() => mpCore.op_MemberSelection()->Root;
+
+    public RegistrationFolder GetFolder(string pFolderId) =>
+        string.IsNullOrEmpty(pFolderId) ? GetRootFolder() : Tree(GetRootFolder()).FirstOrDefault(f => f.mGuid == pFolderId);
+
+    public RegistrationFolder CreateSubfolder(string pFolderId, string pSubfolderName)
+    {
+        var folder = NewFolder(pSubfolderName);
+        return AddSubfolder(pFolderId, folder) ? folder : null;
+    }
+
+    public bool AddSubfolder(string pFolderId, RegistrationFolder pFolder) => Change(pFolderId, true, l => l.Add(pFolder));
+
+    public bool RenameSubfolder(string pFolderId, uint iIndex, string pFolderName) =>
+        Change(pFolderId, true, l => ((RegistrationFolder)l[(int)iIndex]).mName = pFolderName, iIndex);
+
+    public bool DeleteSubfolder(string pFolderId, uint iIndex) => Change(pFolderId, true, l => l.RemoveAt((int)iIndex), iIndex);
+
+    public bool MoveSubfolder(string pFolderId, uint iOldIndex, uint iNewIndex) =>
+        Change(pFolderId, true, l => Move(l, iOldIndex, iNewIndex), iOldIndex, iNewIndex);
+
+    public bool UpdateRegistration(string pFolderId, uint iIndex, Registration pReg) =>
+        Change(pFolderId, false, l => l[(int)iIndex] = pReg, iIndex);
+
+    public bool AddRegistration(string pFolderId, Registration pReg) => Change(pFolderId, false, l =>
+    {
+        if (string.IsNullOrEmpty(pReg.mGuid))
+            pReg.mGuid = Guid.NewGuid().ToString();
+        l.Add(pReg);
+    });
+
+    public bool MoveRegistration(string pFolderId, uint iOldIndex, uint iNewIndex) =>
+        Change(pFolderId, false, l => Move(l, iOldIndex, iNewIndex), iOldIndex, iNewIndex);
+
+    public bool DeleteRegistration(string pFolderId, uint iIndex) => Change(pFolderId, false, l => l.RemoveAt((int)iIndex), iIndex);
+
+    public Registration GetRegistration(string mId) => Registrations().FirstOrDefault(r => r.mGuid == mId);
+
+    public ValidationResult GetValidRegistrationName(string pFolderId, string pOldName, ref string pName) =>
+        Validate(GetFolder(pFolderId)?.mRegistrations.Cast<Registration>().Select(r => r.mName), pOldName, ref pName);
+
+    public ValidationResult GetValidSubfolderName(string pFolderId, string pOldName, ref string pName) =>
+        Validate(GetFolder(pFolderId)?.mSubfolders.Cast<RegistrationFolder>().Select(f => f.mName), pOldName, ref pName);
+
+    // trims pName; pNames are the names beside it, null for an unknown folder
+    private static ValidationResult Validate(IEnumerable<string> pNames, string pOldName, ref string pName)
+    {
+        string name = pName = pName.Trim();
+        return pNames == null ? ValidationResult.GENERAL_FAILURE
+            : name.Length == 0 ? ValidationResult.EMPTY_NAME
+            : name.IndexOfAny("\\/:*?\"<>|".ToCharArray()) >= 0 ? ValidationResult.WRONG_CHARACTERS
+            : name.EndsWith(".") ? ValidationResult.WRONG_FORMAT
+            : pNames.Any(n => n != pOldName && string.Equals(n, name, StringComparison.OrdinalIgnoreCase)) ? ValidationResult.NAME_EXISTS
+            : ValidationResult.SUCCESS;
+    }
+
+    private static bool IsOtp(RegistrationField pField) => pField.mFillType is FillType.FILL_OTP or FillType.ASK_OTP;
+
+    private ArrayList FieldNames(Func<Registration, bool> pRegs, Func<RegistrationField, bool> pFields) =>
+        new(Registrations().Where(pRegs).SelectMany(r => r.mFields.Cast<RegistrationField>()).Where(pFields).Select(f => f.mFieldName).Distinct().ToArray());
+
+    public ArrayList GetOtpUserfieldNames() =>
+        FieldNames(r => (r.mFlags & RegFlags.IS_OTP) != 0, f => f.mFieldType == FieldType.TEXTFIELD && !IsOtp(f));
+
+    public ArrayList GetOtpPassfieldNames() => FieldNames(r => true, IsOtp);
+
+    public RegistrationFolder ImportRegistrations(byte[] bytes, string pPassword) => throw new NotImplementedException();
+    public byte[] ExportRegistrations(RegistrationFolder pFolder, string pPassword, uint version) => throw new NotImplementedException();
+    public uint TestRegistration(ArrayList pWindowHandle, Registration pReg, uint iFlags) => throw new NotImplementedException();
+    public uint LaunchRegistration(Registration pReg, uint iFlags) => throw new NotImplementedException();
+    public ArrayList GetWindowForRegistration(string mGuid) => throw new NotImplementedException();
+    public ArrayList GetRegisteredWindow(string mGuid) => throw new NotImplementedException();
+    public ArrayList GetFormDetails(ArrayList pWindowHandle) => throw new NotImplementedException();
+    public ArrayList GetFieldDetails(ArrayList pWindowHandle, String pContainerId, uint nFlags) => throw new NotImplementedException();
+    public string GetUrl(IntPtr window) => throw new NotImplementedException();
+    public string GetDocumentTitle(IntPtr window) => throw new NotImplementedException();
+    public void ModuleEnabledDisabled() => throw new NotImplementedException();
+}
