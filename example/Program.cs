@@ -30,5 +30,10 @@ class Program
         host.SetPassport(passport);
         Console.WriteLine("Saved on the passport:");
         Print(host.GetRootFolder(), "");
+
+        byte[] export = host.ExportRegistrations(host.GetFolder(mail.mGuid), "secret", 1); // what the host sends to the sync server
+        host.AddSubfolder(null, host.ImportRegistrations(export, "secret"));
+        Console.WriteLine("Exported in " + export.Length + " bytes, imported back:");
+        Print(host.GetRootFolder(), "");
     }
 }

@@ -133,4 +133,18 @@ public class PridaZaTests
         Assert.Equal(new[] { "user" }, mModule.GetOtpUserfieldNames().Cast<string>());
         Assert.Equal(new[] { "code", "token" }, mModule.GetOtpPassfieldNames().Cast<string>());
     }
+
+    [Fact]
+    public void ExportIsImportedWithItsPasswordOnly()
+    {
+        var a = mModule.CreateSubfolder(null, "A");
+        mModule.CreateSubfolder(a.mGuid, "B");
+        mModule.AddRegistration(a.mGuid, Login(Field("user", FieldType.TEXTFIELD, FillType.FILL_TEXT, "alice")));
+        byte[] bytes = mModule.ExportRegistrations(a, "secret", 2);
+        var back = mModule.ImportRegistrations(bytes, "secret");
+        Assert.Equal(new[] { "B" }, Names(back.mSubfolders));
+        Assert.Equal("alice", ((WebField)((Registration)back.mRegistrations[0]).mFields[0]).mFieldText);
+        Assert.Null(mModule.ImportRegistrations(bytes, "wrong"));
+        Assert.Null(mModule.ImportRegistrations(System.Text.Encoding.UTF8.GetBytes("these bytes are no export at all"), "secret"));
+    }
 }

@@ -4,13 +4,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Xml.Serialization;
 
 namespace ZensaRo;
 
 public unsafe partial class PridaZaImpl
 {
-    // the registrations as kept in storage
+    // the registrations as kept in storage and sent to the sync server
     private static readonly XmlSerializer sSerializer = new(typeof(RegistrationFolder),
         new[] { typeof(WebRegistration), typeof(DlgRegistration), typeof(WebField), typeof(DlgField), typeof(WebOptionElement) });
 
@@ -141,8 +142,38 @@ public unsafe partial class PridaZaImpl
 
     public ArrayList GetOtpPassfieldNames() => FieldNames(r => true, IsOtp);
 
-    public RegistrationFolder ImportRegistrations(byte[] bytes, string pPassword) => throw new NotImplementedException();
-    public byte[] ExportRegistrations(RegistrationFolder pFolder, string pPassword, uint version) => throw new NotImplementedException();
+    // AES under a key and IV derived from the password and the salt
+    private static ICryptoTransform Cipher(string pPassword, byte[] pSalt, bool bEncrypt)
+    {
+        using var key = new Rfc2898DeriveBytes(pPassword, pSalt);
+        using var aes = Aes.Create();
+        return bEncrypt ? aes.CreateEncryptor(key.GetBytes(32), key.GetBytes(16)) : aes.CreateDecryptor(key.GetBytes(32), key.GetBytes(16));
+    }
+
+    // the version (four bytes), the salt (16), then the cipher text of the folder's XML
+    public byte[] ExportRegistrations(RegistrationFolder pFolder, string pPassword, uint version)
+    {
+        var salt = new byte[16];
+        new RNGCryptoServiceProvider().GetBytes(salt);
+        var xml = new MemoryStream();
+        sSerializer.Serialize(xml, pFolder);
+        return BitConverter.GetBytes(version).Concat(salt).Concat(Cipher(pPassword, salt, true).TransformFinalBlock(xml.ToArray(), 0, (int)xml.Length)).ToArray();
+    }
+
+    public RegistrationFolder ImportRegistrations(byte[] bytes, string pPassword)
+    {
+        try
+        {
+            var xml = Cipher(pPassword, bytes.Skip(4).Take(16).ToArray(), false).TransformFinalBlock(bytes, 20, bytes.Length - 20);
+            return (RegistrationFolder)sSerializer.Deserialize(new MemoryStream(xml));
+        }
+        // a wrong password, or no export; Mono reports a cipher text of a wrong length as an ArgumentException
+        catch (Exception e) when (e is CryptographicException or ArgumentException or InvalidOperationException)
+        {
+            return null;
+        }
+    }
+
     public uint TestRegistration(ArrayList pWindowHandle, Registration pReg, uint iFlags) => throw new NotImplementedException();
     public uint LaunchRegistration(Registration pReg, uint iFlags) => throw new NotImplementedException();
     public ArrayList GetWindowForRegistration(string mGuid) => throw new NotImplementedException();
