@@ -62,7 +62,7 @@ namespace ValmeTo
 
 		public uint Fill(Desktop.Window pWindow, Registration pReg, uint iFlags)
 		{
-			ArrayList fields = null;
+			ArrayList fields;
 			if (pWindow == null)
 				return TestResult.WINDOW_NOT_FOUND;
 			if (!pWindow.mContainers.TryGetValue(ContainerOf(pReg), out fields))
