@@ -142,10 +142,10 @@ public unsafe partial class PridaZaImpl
 
 	public ArrayList GetOtpPassfieldNames() => FieldNames(r => true, IsOtp);
 
-	// AES under a key and IV derived from the password and the salt
+	// AES under a key and IV derived from the password and the salt (PBKDF2, SHA-256)
 	private static Aes Cipher(string pPassword, byte[] pSalt)
 	{
-		using var key = new Rfc2898DeriveBytes(pPassword, pSalt);
+		using var key = new Rfc2898DeriveBytes(pPassword, pSalt, 600000, HashAlgorithmName.SHA256);
 		var aes = Aes.Create();
 		(aes.Key, aes.IV) = (key.GetBytes(32), key.GetBytes(16));
 		return aes;
