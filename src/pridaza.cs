@@ -336,7 +336,7 @@ public partial class CoreHandle : ICloneable, IDisposable
     public string op_Implicit()
     {
         string p;
-        if (this != null && mnpFace != (IntPtr)0)
+        if (mnpFace != IntPtr.Zero)
         {
             p = msclr._detail_class._safe_true;
         }
@@ -355,7 +355,7 @@ public partial class CoreHandle : ICloneable, IDisposable
     // Operations
     private unsafe void Release()
     {
-        if (mnpFace != (IntPtr)0)
+        if (mnpFace != IntPtr.Zero)
         {
             void* pFace = mnpFace.ToPointer();
             mnpFace = IntPtr.Zero;
@@ -412,7 +412,7 @@ public partial class RemoteStorageHandle : ICloneable, IDisposable
     public string op_Implicit()
     {
         string p;
-        if (this != null && mnpFace != (IntPtr)0)
+        if (mnpFace != IntPtr.Zero)
         {
             p = msclr._detail_class._safe_true;
         }
@@ -426,7 +426,7 @@ public partial class RemoteStorageHandle : ICloneable, IDisposable
     // Operations
     private unsafe void Release()
     {
-        if (mnpFace != (IntPtr)0)
+        if (mnpFace != IntPtr.Zero)
         {
             void* pFace = mnpFace.ToPointer();
             mnpFace = IntPtr.Zero;
@@ -483,7 +483,7 @@ public partial class RegWizardHandle : ICloneable, IDisposable
     public string op_Implicit()
     {
         string p;
-        if (this != null && mnpFace != (IntPtr)0)
+        if (mnpFace != IntPtr.Zero)
         {
             p = msclr._detail_class._safe_true;
         }
@@ -502,7 +502,7 @@ public partial class RegWizardHandle : ICloneable, IDisposable
     // Operations
     private unsafe void Release()
     {
-        if (mnpFace != (IntPtr)0)
+        if (mnpFace != IntPtr.Zero)
         {
             void* pFace = mnpFace.ToPointer();
             mnpFace = IntPtr.Zero;
