@@ -130,7 +130,7 @@ namespace ZensaRo
 		public string mFrameUrl;
 		public string mFrameSetUrl;
 		public uint mFrameNumber;
-		public System.String mBrowser;
+		public string mBrowser;
 		public FrameUsage mUrl;
     }  
 
@@ -249,7 +249,7 @@ namespace ZensaRo
         bool AddRegistration(string pFolderId, Registration pReg);
         bool MoveRegistration(string pFolderId, uint iOldIndex, uint iNewIndex);
         bool DeleteRegistration(string pFolderId, uint iIndex);
-        Registration GetRegistration(string mId);
+        Registration GetRegistration(string pId);
         ValidationResult GetValidRegistrationName(string pFolderId, string pOldName, ref string pName);
         ValidationResult GetValidSubfolderName(string pFolderId, string pOldName, ref string pName);
 
@@ -259,8 +259,8 @@ namespace ZensaRo
 
         uint TestRegistration(ArrayList pWindowHandle, Registration pReg, uint iFlags);
         uint LaunchRegistration(Registration pReg, uint iFlags);
-        ArrayList GetWindowForRegistration(string mGuid);	// return windows for current registration based
-        ArrayList GetRegisteredWindow(string mGuid);
+        ArrayList GetWindowForRegistration(string pGuid);	// return windows for current registration based
+        ArrayList GetRegisteredWindow(string pGuid);
         ArrayList GetFormDetails( ArrayList pWindowHandle );
         ArrayList GetFieldDetails( ArrayList pWindowHandle, String pContainerId, uint nFlags );
 

@@ -112,7 +112,7 @@ public unsafe partial class PridaZaImpl
 
 	public bool DeleteRegistration(string pFolderId, uint iIndex) => Change(pFolderId, false, l => l.RemoveAt((int)iIndex), iIndex);
 
-	public Registration GetRegistration(string mId) => Registrations().FirstOrDefault(r => r.mGuid == mId);
+	public Registration GetRegistration(string pId) => Registrations().FirstOrDefault(r => r.mGuid == pId);
 
 	public ValidationResult GetValidRegistrationName(string pFolderId, string pOldName, ref string pName) =>
 		Validate(GetFolder(pFolderId)?.mRegistrations.Cast<Registration>().Select(r => r.mName), pOldName, ref pName);
@@ -198,11 +198,11 @@ public unsafe partial class PridaZaImpl
 
 	private static ArrayList Handles(IEnumerable<Desktop.Window> pWindows) => new(pWindows.Select(w => (object)w.mHandle).ToArray());
 
-	public ArrayList GetWindowForRegistration(string mGuid) => Handles(WindowsOf(GetRegistration(mGuid)));
+	public ArrayList GetWindowForRegistration(string pGuid) => Handles(WindowsOf(GetRegistration(pGuid)));
 
-	public ArrayList GetRegisteredWindow(string mGuid)
+	public ArrayList GetRegisteredWindow(string pGuid)
 	{
-		var reg = GetRegistration(mGuid);
+		var reg = GetRegistration(pGuid);
 		return Handles(WindowsOf(reg).Where(w => w.mContainers.ContainsKey(ValmeTo.Core.ContainerOf(reg))).Take(1));
 	}
 
