@@ -62,10 +62,9 @@ namespace ValmeTo
 
 		public uint Fill(Desktop.Window pWindow, Registration pReg, uint iFlags)
 		{
-			ArrayList fields;
 			if (pWindow == null)
 				return TestResult.WINDOW_NOT_FOUND;
-			if (!pWindow.mContainers.TryGetValue(ContainerOf(pReg), out fields))
+			if (!pWindow.mContainers.TryGetValue(ContainerOf(pReg), out var fields))
 				return TestResult.CONTAINER_NOT_FOUND;
 			var targets = pReg.mFields.Cast<RegistrationField>().Select(f => fields.Cast<RegistrationField>().FirstOrDefault(t => t.mFieldName == f.mFieldName)).ToList();
 			if (mDisabled || targets.Contains(null))
@@ -111,9 +110,8 @@ namespace ValmeTo
 		// copies of the fields of the types that nFlags asks for
 		public ArrayList GetFields(Desktop.Window pWindow, string pContainerId, uint nFlags)
 		{
-			ArrayList fields = null;
 			var copy = typeof(object).GetMethod("MemberwiseClone", BindingFlags.NonPublic | BindingFlags.Instance);
-			return pWindow?.mContainers.TryGetValue(pContainerId, out fields) != true ? new() : new(fields.Cast<RegistrationField>()
+			return pWindow?.mContainers.TryGetValue(pContainerId, out var fields) != true ? new() : new(fields.Cast<RegistrationField>()
 				.Where(f => nFlags == DetailFlags.FLAG_ALL || (nFlags & sTypeFlags[(int)f.mFieldType]) != 0).Select(f => copy.Invoke(f, null)).ToArray());
 		}
 	}
