@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using ZensaRo;
+using static ZensaRo.DetailFlags;
 
 // Head of every native face: the GCHandle of the managed object that does the face's work.
 internal struct BaseFace
@@ -98,7 +99,8 @@ namespace ValmeTo
 		internal BaseFace mFace;
 
 		// the DetailFlags of each FieldType, in its order
-		private static readonly uint[] sTypeFlags = { 0, 4, 4, 4, 4, 4, 8, 8, 16, 16, 32, 1, 0 };
+		private static readonly uint[] sTypeFlags = { 0, FLAG_TEXT, FLAG_TEXT, FLAG_TEXT, FLAG_TEXT, FLAG_TEXT,
+			FLAG_SELECT, FLAG_SELECT, FLAG_CHECK, FLAG_CHECK, FLAG_RADIO, FLAG_BUTTON, 0 };
 
 		public List<Desktop.Window> Windows => (List<Desktop.Window>)mFace.Target;
 
@@ -112,7 +114,7 @@ namespace ValmeTo
 		{
 			var copy = typeof(object).GetMethod("MemberwiseClone", BindingFlags.NonPublic | BindingFlags.Instance);
 			return pWindow?.mContainers.TryGetValue(pContainerId, out var fields) != true ? new() : new(fields.Cast<RegistrationField>()
-				.Where(f => nFlags == DetailFlags.FLAG_ALL || (nFlags & sTypeFlags[(int)f.mFieldType]) != 0).Select(f => copy.Invoke(f, null)).ToArray());
+				.Where(f => nFlags == FLAG_ALL || (nFlags & sTypeFlags[(int)f.mFieldType]) != 0).Select(f => copy.Invoke(f, null)).ToArray());
 		}
 	}
 
